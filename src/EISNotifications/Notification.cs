@@ -28,8 +28,8 @@ namespace MinoTia.EIS
                 notificationInd = false;
                 if (indicator != null)
                 {
-                    bool resultPharse = bool.TryParse(indicator, out notificationInd);
-                    if (!resultPharse)
+                    bool resultParse = bool.TryParse(indicator, out notificationInd);
+                    if (!resultParse)
                         notificationInd = false;
                 }
             }

@@ -40,8 +40,8 @@ namespace MinoTia.EIS
                 string indicator = ConfigurationManager.ServiceAppSettings["ReceiveIndicator"];
                 if (indicator != null)
                 {
-                    bool resultPharse = bool.TryParse(indicator, out receiveIndicator);
-                    if (!resultPharse)
+                    bool resultParse = bool.TryParse(indicator, out receiveIndicator);
+                    if (!resultParse)
                         receiveIndicator = false;
                 }
             }
