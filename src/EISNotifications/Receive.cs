@@ -99,8 +99,7 @@ namespace MinoTia.EIS
                             entityStart.EntityTypeIdentifier = notificationInfo.entity.EntityTypeIdentifier;
                             entityStart.Identifier = notificationInfo.entity.Identifier;
                             entityStart.TraitList = new List<IdentifierValuePair>();
-                            DateTime queryDateTimeStart = notificationInfo.occuringTime;
-                            DateTime queryDateTime = queryDateTimeStart.AddDays(-1);
+                            DateTime queryDateTime = notificationInfo.occuringTime.AddDays(-1);
                             TransactionOptions op = new TransactionOptions();
                             op.IsolationLevel = IsolationLevel.ReadCommitted;
                             using (TransactionScope scope = new TransactionScope(TransactionScopeOption.Required, op))
@@ -148,8 +147,7 @@ namespace MinoTia.EIS
                                 entityStart.EntityTypeIdentifier = notificationInfo.entity.EntityTypeIdentifier;
                                 entityStart.Identifier = notificationInfo.entity.Identifier;
                                 entityStart.TraitList = new List<IdentifierValuePair>();
-                                DateTime queryDateTimeStart = notificationInfo.occuringTime;
-                                DateTime queryDateTime = queryDateTimeStart.AddDays(-1);
+                                DateTime queryDateTime = notificationInfo.occuringTime.AddDays(-1);
                                 TransactionOptions op = new TransactionOptions();
                                 if (Transaction.Current != null && Transaction.Current.IsolationLevel != IsolationLevel.ReadCommitted)
                                 {
@@ -220,21 +218,20 @@ namespace MinoTia.EIS
                 IWTrace.Entry(MethodBase.GetCurrentMethod(), startTime);
             try
             {
-                Entity result = entity;
                 //判断特性是否合法
-                if (result.TraitList != null)
+                if (entity.TraitList != null)
                 {
-                    for (int i = 0; i < result.TraitList.Count; i++)
+                    for (int i = 0; i < entity.TraitList.Count; i++)
                     {
-                        IdentifierValuePair trait = result.TraitList[i];
-                        if (DTOCache.TraitAssignmentDS.TRAIT_ASSIGNMENT.Select("ENTITY_TYPE_IDENTIFIER = '" + EscapeFilterValue(result.EntityTypeIdentifier) + "' AND TRAIT_IDENTIFIER ='" + EscapeFilterValue(trait.TraitIdentifier) + "'").Length == 0)
+                        IdentifierValuePair trait = entity.TraitList[i];
+                        if (DTOCache.TraitAssignmentDS.TRAIT_ASSIGNMENT.Select("ENTITY_TYPE_IDENTIFIER = '" + EscapeFilterValue(entity.EntityTypeIdentifier) + "' AND TRAIT_IDENTIFIER ='" + EscapeFilterValue(trait.TraitIdentifier) + "'").Length == 0)
                         {
-                            result.TraitList.Remove(trait);
+                            entity.TraitList.Remove(trait);
                             i--;
                         }
                     }
                 }
-                return result;
+                return entity;
             }
             finally
             {
